@@ -76,7 +76,7 @@ namespace Config
 
         private static void FindInstallRoot()
         {
-            DirectoryInfo currentDir = new DirectoryInfo(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName));
+            DirectoryInfo currentDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
 
             while (true)
             {
@@ -86,7 +86,7 @@ namespace Config
                     return;
 
                 // Have we reached to the root directory ?..
-                if (currentDir.Equals(currentDir.Root))
+                if (currentDir.FullName.Equals(currentDir.Root.FullName))
                     throw new Exception("Config file not found: " + ConfigFileName);
 
                 currentDir = currentDir.Parent;
@@ -107,7 +107,7 @@ namespace Config
                 Apps.Add(name, new App(name, new Version(version), path)); 
             }
 
-            _UpdateCheckUrl = selectAtttribute(xmlDoc, "updateCheckUrl", "url");
+            _UpdateCheckUrl = selectAtttribute(xmlDoc, "updateCheckUrl", "url") ?? _UpdateCheckUrl;
         }
 
         private static String selectAtttribute(XmlDocument xml, String nodeName, String attributeName)
@@ -174,7 +174,7 @@ namespace Config
 
         private static String AppName {
             get {
-                String appName = Path.GetFileName(Process.GetCurrentProcess().MainModule.FileName).Split('.')[0];
+                String appName = Path.GetFileName(AppDomain.CurrentDomain.FriendlyName).Split('.')[0];
                 return appName;
             }
         }
