@@ -125,6 +125,7 @@ namespace Tests
             {
                 server.Files["body.txt"] = Text("hello");
                 String file = Path.Combine(TempDir(), "body.txt");
+                File.WriteAllText(file, "a longer old body");
                 AsyncHTTPRequest request = new AsyncHTTPRequest(server.Url + "body.txt", file, 10000);
                 request.Start();
                 Assert.False(request.State.Failed);

@@ -51,7 +51,7 @@ namespace Updater
             RequestTimeout = requestTimeout;
             
             State = new RequestState();
-            State.OutputStream = File.Open(OutputFileName, FileMode.OpenOrCreate, FileAccess.Write);
+            State.OutputStream = File.Open(OutputFileName, FileMode.Create, FileAccess.Write);
         }
 
         private ManualResetEvent allDone = new ManualResetEvent(false);
