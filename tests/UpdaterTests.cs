@@ -131,9 +131,11 @@ namespace Tests
                 Assert.False(request.State.Failed);
                 Assert.Equal("hello", File.ReadAllText(file));
 
-                AsyncHTTPRequest missing = new AsyncHTTPRequest(server.Url + "missing", Path.Combine(TempDir(), "missing"), 10000);
+                String missingFile = Path.Combine(TempDir(), "missing");
+                AsyncHTTPRequest missing = new AsyncHTTPRequest(server.Url + "missing", missingFile, 10000);
                 missing.Start();
                 Assert.True(missing.State.Failed);
+                File.Open(missingFile, FileMode.Open, FileAccess.Write).Close(); // the failed download's file is closed
             }
         }
 

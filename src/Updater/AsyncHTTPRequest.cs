@@ -86,6 +86,7 @@ namespace Updater
                 Config.Log.Error("Failed to create web request " + Url, e);
             }
 
+            State.OutputStream.Close();
             State.Completed = true;
         }
 
