@@ -124,10 +124,11 @@ namespace Updater
                 ReadTimer.Enabled = true;
                 LastReadTime = DateTime.Now;
             }
-            catch (WebException ex)
+            catch (Exception ex)
             {
                 Config.Log.Error("Error in fetching " + Url, ex);
-                State.response = (HttpWebResponse)ex.Response;
+                if (ex is WebException)
+                    State.response = (HttpWebResponse)((WebException)ex).Response;
                 State.Failed = true;
 
                 ReadTimer.Enabled = false;
