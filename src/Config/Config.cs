@@ -143,7 +143,7 @@ namespace Config
                 }
 
                 el.SetAttribute("name", app.Name);
-                el.SetAttribute("path", app.Path.Replace("\\", @"\\"));
+                el.SetAttribute("path", app.Path);
                 el.SetAttribute("version", app.Version.ToString());
                 Apps[app.Name] = app;
             }
