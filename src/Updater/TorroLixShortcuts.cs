@@ -47,7 +47,7 @@ namespace Updater
         {
             var pinDir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) +
                           "\\Microsoft\\Internet Explorer\\Quick Launch\\User Pinned\\TaskBar";
-            string[] shortcuts = Directory.GetFiles(pinDir, "Flock*.lnk");
+            string[] shortcuts = Directory.Exists(pinDir) ? Directory.GetFiles(pinDir, "Flock*.lnk") : new string[0];
 
             if (shortcuts.Length == 0) {
                 Log.Debug("Pinned shortcut not found");
