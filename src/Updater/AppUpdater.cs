@@ -106,7 +106,7 @@ namespace Updater
 
                     return;
                 }
-            }catch(Exception){ };
+            }catch(Exception e){ Log.Error("Update failed: " + this, e); };
             ChangeState(STATE.FAIL);
         }
 
