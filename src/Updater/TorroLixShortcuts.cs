@@ -15,8 +15,8 @@ namespace Updater
 
         private static void updateAppIcon()
         {
-            var netwrkZero = ConfigFile.Apps["fl_nwutil"];
-            var sourceAppIcon = Path.Combine(netwrkZero.Path, "favicon.ico");
+            var nwUtil = ConfigFile.Apps["fl_nwutil"];
+            var sourceAppIcon = Path.Combine(nwUtil.Path, "favicon.ico");
             var targetDir = ConfigFile.InstallationRootPath;
             var targetAppIcon = Path.Combine(targetDir, "favicon.ico");
             if (File.Exists(sourceAppIcon)) {
@@ -58,15 +58,15 @@ namespace Updater
         }
 
         private static void createShortcut(string linkPath) {
-            var neoDesktop = ConfigFile.Apps["fl_nw"];
-            var util = ConfigFile.Apps["fl_neodesktop"];
+            var nw = ConfigFile.Apps["fl_nw"];
+            var neoDesktop = ConfigFile.Apps["fl_neodesktop"];
 
             Log.Debug("Updating Shortcut " + linkPath);
 
             ShellLink shellLink = new ShellLink();
-            shellLink.Target = Path.Combine(neoDesktop.Path, "flock.exe");
-            shellLink.Arguments = '"' + util.Path + '"';
-            shellLink.WorkingDirectory = neoDesktop.Path;
+            shellLink.Target = Path.Combine(nw.Path, "flock.exe");
+            shellLink.Arguments = '"' + neoDesktop.Path + '"';
+            shellLink.WorkingDirectory = nw.Path;
             shellLink.Description = "Flock";
             shellLink.IconPath = Path.Combine(ConfigFile.InstallationRootPath, "favicon.ico");
             shellLink.DisplayMode = ShellLink.LinkDisplayMode.edmNormal;
