@@ -42,7 +42,6 @@ namespace Config
             } 
             catch(Exception e)
             {
-                startInfo.ToString();
                 Log.Error(string.Format("Failed to start {0} {1}", command, String.Join(" ", arguments)), e);
                 throw e;
             }
@@ -107,10 +106,10 @@ namespace Config
                 Apps.Add(name, new App(name, new Version(version), path)); 
             }
 
-            _UpdateCheckUrl = selectAtttribute(xmlDoc, "updateCheckUrl", "url") ?? _UpdateCheckUrl;
+            _UpdateCheckUrl = selectAttribute(xmlDoc, "updateCheckUrl", "url") ?? _UpdateCheckUrl;
         }
 
-        private static String selectAtttribute(XmlDocument xml, String nodeName, String attributeName)
+        private static String selectAttribute(XmlDocument xml, String nodeName, String attributeName)
         {
             XmlNode node = xml.SelectSingleNode("//" + nodeName + "/@" + attributeName);
             if (node != null)
@@ -174,21 +173,19 @@ namespace Config
 
         private static String AppName {
             get {
-                String appName = Path.GetFileName(AppDomain.CurrentDomain.FriendlyName).Split('.')[0];
-                return appName;
+                return Path.GetFileName(AppDomain.CurrentDomain.FriendlyName).Split('.')[0];
             }
         }
         private static String LogDirectory
         {
             get
             {
-                
-                String LogDirectory = ConfigFile.InstallationRootPath + @"\logs\" + AppName;
+                String logDirectory = ConfigFile.InstallationRootPath + @"\logs\" + AppName;
 
-                if (!Directory.Exists(LogDirectory))
-                    Directory.CreateDirectory(LogDirectory);
+                if (!Directory.Exists(logDirectory))
+                    Directory.CreateDirectory(logDirectory);
 
-                return LogDirectory;
+                return logDirectory;
             }
         }
         static Log()
