@@ -117,7 +117,7 @@ namespace Updater
                 }
 
                 // Begin reading contents of the response data.
-                IAsyncResult r = responseStream.BeginRead(readBuffer, 0, readBuffer.Length, new AsyncCallback(ReadCallBack), myRequestState);
+                responseStream.BeginRead(readBuffer, 0, readBuffer.Length, new AsyncCallback(ReadCallBack), myRequestState);
 
                 ReadTimer.AutoReset = true;
                 ReadTimer.Elapsed += new System.Timers.ElapsedEventHandler(ReadTimeoutCallback);
@@ -153,7 +153,7 @@ namespace Updater
                     myRequestState.BytesRead += read;
 
                     // Asynchronously continue to read the response
-                    IAsyncResult r = responseStream.BeginRead(readBuffer, 0, readBuffer.Length, new AsyncCallback(ReadCallBack), myRequestState);
+                    responseStream.BeginRead(readBuffer, 0, readBuffer.Length, new AsyncCallback(ReadCallBack), myRequestState);
                 }
                 else
                 {
